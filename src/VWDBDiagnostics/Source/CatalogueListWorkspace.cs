@@ -200,7 +200,7 @@ namespace VWDBDiagnostics
     //Recursive File Scan and record
     public void GetFiles(string SearchString, string RootDir) {   
       if (m_BkWorker.CancellationPending == false) {
-        int i = RootDir.LastIndexOf(@"\");
+        int i = RootDir.LastIndexOf(Path.DirectorySeparatorChar);
         int j = RootDir.IndexOf("&",i);
         if ((j-i)!=1) {
           m_ProcessState.SetProgressText(Resource1.IDS_PROGRESS_SUBDIRSCANNING + RootDir);
@@ -325,7 +325,7 @@ namespace VWDBDiagnostics
                   FileInfo[] fileInfo = dirInfo.GetFiles("units.ini", SearchOption.TopDirectoryOnly);
                   if (fileInfo.Length > 0) {
                     //Read file to obtain Company
-                    string[] filebuffer = File.ReadAllLines(file.DirectoryName + "\\units.ini");
+                    string[] filebuffer = File.ReadAllLines(Path.Combine(file.DirectoryName, "units.ini"));
                     string company = RetrieveFieldFromBuffer(filebuffer, "Company");
 
                     //Found, create the record
