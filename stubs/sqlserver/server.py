@@ -5,6 +5,7 @@ in-memory database for each *.sql file beside this one; logins are master's tabl
 import glob, os, re, socket, socketserver, sqlite3, struct, threading
 
 HOST, PORT, INSTANCE = "127.0.0.1", 1433, "VWMSDESERVER"
+COLLATION = bytes([9, 4, 208, 0, 52])  # Latin1_General_CI_AS
 VERSION = os.environ.get("VWMSDESERVER_VERSION", "9.00.1399.06")
 LOCK = threading.Lock()
 DATABASES = {}
@@ -38,7 +39,7 @@ def result(cursor):
     ints = [all(isinstance(r[i], int) for r in rows if r[i] is not None) and any(r[i] is not None for r in rows) for i in range(len(names))]
     out = struct.pack("<BH", 0x81, len(names))
     for name, is_int in zip(names, ints):
-        info = b"\x26\x08" if is_int else b"\xe7\x40\x1f" + bytes([9, 4, 208, 0, 52])
+        info = b"\x26\x08" if is_int else b"\xe7\x40\x1f" + COLLATION
         out += struct.pack("<IH", 0, 9) + info + b_varchar(name)
     for r in rows:
         out += b"\xd1"
@@ -99,7 +100,7 @@ class TDS(socketserver.StreamRequestHandler):
             return error(4060, "Cannot open database \"%s\" requested by the login. The login failed." % database) + done(2)
         self.db = DATABASES[database.lower()]
         return (token(0xE3, b"\x01" + b_varchar(database) + b_varchar("master"))
-                + token(0xE3, b"\x07\x05" + bytes([9, 4, 208, 0, 52]) + b"\x00")
+                + token(0xE3, b"\x07\x05" + COLLATION + b"\x00")
                 + token(0xAD, b"\x01" + bytes([0x74, 0, 0, 4]) + b_varchar("Microsoft SQL Server") + bytes([9, 0, 0, 0]))
                 + done(0))
 
