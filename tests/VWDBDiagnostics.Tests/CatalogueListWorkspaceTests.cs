@@ -5,6 +5,7 @@ using System.Xml.Linq;
 using System.ComponentModel;
 using System.Collections.Generic;
 using Xunit;
+using Microsoft.Win32;
 
 namespace VWDBDiagnostics.Tests
 {
@@ -70,6 +71,18 @@ namespace VWDBDiagnostics.Tests
       XElement before = Record(Run(0, NewWorker()), dsn);
       Assert.Equal("0", (string)before.Attribute("ValidationResult"));
       Assert.Contains("Login failed", (string)before.Attribute("Status"));
+
+      //Without the instance's registry key the run goes on and leaves the DSN as it is
+      string keyName = "Software\\Microsoft\\Microsoft SQL Server\\VWMSDESERVER\\MSSQLServer\\CurrentVersion";
+      object version = Registry.LocalMachine.OpenSubKey(keyName).GetValue("CurrentVersion");
+      Registry.LocalMachine.DeleteSubKeyTree(keyName);
+      try {
+        Assert.Equal("0", (string)Record(Run(1, NewWorker()), dsn).Attribute("ValidationResult"));
+        Assert.Contains("PWD=wrong", File.ReadAllLines(dsn));
+      }
+      finally {
+        Registry.LocalMachine.CreateSubKey(keyName).SetValue("CurrentVersion", version);
+      }
 
       XElement after = Record(Run(1, NewWorker()), dsn);
       Assert.Equal("1", (string)after.Attribute("ValidationResult"));

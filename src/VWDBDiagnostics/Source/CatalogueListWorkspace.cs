@@ -379,6 +379,7 @@ namespace VWDBDiagnostics
       //1. Amend master catalogue password according to the server version
       RegistryKey key = Registry.LocalMachine;
       RegistryKey subkey = key.OpenSubKey("Software\\Microsoft\\Microsoft SQL Server\\VWMSDESERVER\\MSSQLServer\\CurrentVersion");
+      if (subkey == null) {return;} //Instance not registered: version unknown, so nothing to repair
       string Ver = subkey.GetValue("CurrentVersion").ToString();
       int MajorVer = Convert.ToInt32(Ver.Substring(0,Ver.IndexOf(".")));
       string PwdStr = Resource1.IDS_SQLSTRING_AMENDPASSWORD;
