@@ -247,7 +247,7 @@ namespace VWDBDiagnostics
     }//end ValidateCatalogueList
 
     public void RepairCatalogueList(List<CatalogueRecord> CatList) {
-      PerformGenericRepairs1(CatList);
+      PerformGenericRepairs(CatList);
     }//end RepairCatalogueList
 
     public string GenerateCatalogueListReportXML(List<CatalogueRecord> CatList) {
@@ -374,7 +374,7 @@ namespace VWDBDiagnostics
     }//end PreProcessDSNFile
 
     //Domain Repairs
-    private void PerformGenericRepairs1(List<CatalogueRecord> CatList){
+    private void PerformGenericRepairs(List<CatalogueRecord> CatList){
 
       //1. Amend master catalogue password according to the server version
       RegistryKey key = Registry.LocalMachine;
@@ -398,6 +398,6 @@ namespace VWDBDiagnostics
           }
         }
       }
-    }//end PerformGenericRepairs1
+    }//end PerformGenericRepairs
   }//end class CatalogueListWorkspace
 }//end namespace VWDBDiagnostics
