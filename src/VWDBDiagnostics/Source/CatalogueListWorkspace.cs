@@ -224,7 +224,7 @@ namespace VWDBDiagnostics
           };
         }
       };
-    }//end getFiles
+    }//end GetFiles
 
     public string GetReportXML() {return m_XMLReport;}
 
@@ -371,7 +371,7 @@ namespace VWDBDiagnostics
 
         if (bContinue) { CatList.Add(cRecord);}
       }
-    }//end PreProcessDSNFile
+    }//end PreProcessFile
 
     //Domain Repairs
     private void PerformGenericRepairs(List<CatalogueRecord> CatList){
