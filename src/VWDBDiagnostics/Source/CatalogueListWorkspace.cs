@@ -60,7 +60,7 @@ namespace VWDBDiagnostics
       foreach (FileInfo file in m_FoundFiles) {
         i++;
         if (m_BkWorker.CancellationPending == false) {
-          m_ProcessState.SetProgressPercentComplete(Decimal.ToInt32(Decimal.Floor((i * j))));
+          m_ProcessState.SetProgressPercentComplete(Decimal.ToInt32(Decimal.Floor(i * j)));
           m_ProcessState.SetProgressText(Resource1.IDS_PROGRESS_PREPROCESSING + file.FullName);
           m_BkWorker.ReportProgress(m_ProcessState.GetProgressPercentComplete(), m_ProcessState);
           PreProcessFile(m_CatList, file);
@@ -237,7 +237,7 @@ namespace VWDBDiagnostics
       foreach (CatalogueRecord record in CatList) {
         k++;
         if (m_BkWorker.CancellationPending == false) {
-          m_ProcessState.SetProgressPercentComplete(Decimal.ToInt32(Decimal.Floor((k*j))));
+          m_ProcessState.SetProgressPercentComplete(Decimal.ToInt32(Decimal.Floor(k*j)));
           m_ProcessState.SetProgressText(Resource1.IDS_PROGRESS_VALIDATING + record.GetDSNLocation());
           m_BkWorker.ReportProgress(m_ProcessState.GetProgressPercentComplete(), m_ProcessState);
           record.ValidateRecord();
@@ -377,8 +377,7 @@ namespace VWDBDiagnostics
     private void PerformGenericRepairs(List<CatalogueRecord> CatList){
 
       //1. Amend master catalogue password according to the server version
-      RegistryKey key = Registry.LocalMachine;
-      RegistryKey subkey = key.OpenSubKey("Software\\Microsoft\\Microsoft SQL Server\\VWMSDESERVER\\MSSQLServer\\CurrentVersion");
+      RegistryKey subkey = Registry.LocalMachine.OpenSubKey("Software\\Microsoft\\Microsoft SQL Server\\VWMSDESERVER\\MSSQLServer\\CurrentVersion");
       if (subkey == null) {return;} //Instance not registered: version unknown, so nothing to repair
       string Ver = subkey.GetValue("CurrentVersion").ToString();
       int MajorVer = Convert.ToInt32(Ver.Substring(0,Ver.IndexOf(".")));
